@@ -1,0 +1,5 @@
+namespace AutoVoiceover.App.ViewModels;
+
+public sealed partial class NarrationViewModel
+{
+}

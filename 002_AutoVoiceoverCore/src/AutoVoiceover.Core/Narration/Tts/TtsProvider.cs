@@ -1,0 +1,13 @@
+namespace AutoVoiceover.Core.Narration.Tts;
+
+public sealed class TtsException : Exception
+{
+    public TtsException(TtsErrorKind kind, string message, string detail = "") : base(message)
+    {
+        Kind = kind;
+        Detail = detail;
+    }
+
+    public TtsErrorKind Kind { get; }
+    public string Detail { get; }
+}
