@@ -9,6 +9,14 @@ public readonly record struct SrtCue(double Start, double End, string Text);
 /// <summary>字幕文件读不出可用内容。<see cref="Reason"/> 可以直接拿去显示。</summary>
 public sealed class SrtParseException : Exception
 {
+    public SrtParseException(Func<string> reason, string detail)
+    {
+        Reason = LocText.Of(reason);
+        Detail = detail;
+    }
+
+    public override string Message => Reason.ToString();
+
     public LocText Reason { get; }
     public string Detail { get; }
 }

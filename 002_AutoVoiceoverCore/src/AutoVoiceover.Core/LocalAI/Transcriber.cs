@@ -11,7 +11,7 @@ public sealed record TranscriptSegment
 }
 
 /// <summary>One progress report. <see cref="Fraction"/> is 0..1 when measurable, null otherwise.</summary>
-public sealed record TranscribeProgress(string Phase, double? Fraction);
+public sealed record TranscribeProgress(string Phase, double? Fraction = null);
 
 /// <summary>How a transcription ran.</summary>
 public abstract record TranscribeOutcome

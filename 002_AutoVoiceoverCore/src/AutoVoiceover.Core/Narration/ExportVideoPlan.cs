@@ -146,7 +146,7 @@ public static class ExportVideoPlan
                     var r = await ProcessRunner.RunAsync(
                         ffmpeg.FfmpegExe,
                         SampleArguments(info.Path, p.Start, p.Length, encoder, step, scale, output),
-                        cancellationToken: ct,
+                        ct: ct,
                         timeout: TimeSpan.FromSeconds(60));
                     ct.ThrowIfCancellationRequested();
                     if (r.ExitCode == 0 && !r.TimedOut && File.Exists(output))

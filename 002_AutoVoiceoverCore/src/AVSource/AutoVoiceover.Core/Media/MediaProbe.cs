@@ -16,7 +16,7 @@ public static class MediaProbe
 
         var result = await ProcessRunner.RunAsync(paths.FfprobeExe,
             ["-v", "error", "-print_format", "json", "-show_format", "-show_streams", file],
-            cancel: ct, timeout: TimeSpan.FromSeconds(30));
+            ct: ct, timeout: TimeSpan.FromSeconds(30));
 
         // We were told to stop. Surface it to the caller so it does not show an error
         // dialog or tear the app down over a perfectly normal cancel.

@@ -51,6 +51,14 @@ public sealed record MediaInfo(
 /// <summary>Raised when a file cannot be opened or has no usable streams.</summary>
 public sealed class MediaProbeException : Exception
 {
+    public MediaProbeException(Func<string> reason, string? detail)
+    {
+        Reason = AutoVoiceover.Core.Localization.LocText.Of(reason);
+        Detail = detail;
+    }
+
+    public override string Message => Reason.ToString();
+
     public AutoVoiceover.Core.Localization.LocText Reason { get; }
     public string? Detail { get; }
 }

@@ -9,6 +9,8 @@ namespace AutoVoiceover.Core.Licensing;
 /// <summary>
 /// Status of the local activation. ExpiresAt is null only for NotActivated.
 /// </summary>
+public enum LocalActivationState { NotActivated, Active, Expired }
+
 public sealed record LocalActivationStatus(LocalActivationState State, DateTimeOffset? ExpiresAt);
 
 /// <summary>

@@ -9,8 +9,23 @@ public sealed record OfflineLicense(string Product, string LicenseType, string H
     public bool IsLifetime => ExpiresAt == 0;
 }
 
+public enum OfflineLicenseError
+{
+    MalformedCode,
+    InvalidPublicKey,
+    InvalidSignature,
+    InvalidPayload,
+    WrongProduct,
+    DeviceMismatch,
+    Expired,
+}
+
 public sealed class OfflineLicenseException : Exception
 {
+    public OfflineLicenseException(OfflineLicenseError error) => Error = error;
+
+    public override string Message => Describe(Error);
+
     public OfflineLicenseError Error { get; }
 
     public LocText Reason => LocText.Of(() => Describe(Error));

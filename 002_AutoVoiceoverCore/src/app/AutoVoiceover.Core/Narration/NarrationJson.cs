@@ -10,8 +10,16 @@ public sealed class NarrationException : Exception
     public string Detail { get; }
 }
 
+/// <summary>A step stopped after <see cref="Done"/> of <see cref="Total"/> pieces were finished and saved;
+/// the cause is the inner exception.</summary>
 public sealed class NarrationPartialException : Exception
 {
+    public NarrationPartialException(int done, int total, Exception inner) : base(inner.Message, inner)
+    {
+        Done = done;
+        Total = total;
+    }
+
     public int Done { get; }
     public int Total { get; }
 }

@@ -181,14 +181,14 @@ public sealed class ElevenLabsTts : ITtsProvider
         string tags = string.Join(" · ",
             new[] { Get("use_case"), Get("descriptive"), Get("accent") }.Where(s => s.Length > 0));
         return new TtsVoice(
-            VoiceId: (string?)v["voice_id"] ?? "",
+            Id: (string?)v["voice_id"] ?? "",
             Name: Get("name"),
             Language: Get("language"),
             Gender: Get("gender"),
-            Tags: tags,
+            Description: tags,
             PreviewUrl: (string?)v["preview_url"] ?? "",
             Source: source,
-            ProviderId: "elevenlabs");
+            Provider: "elevenlabs");
     }
 
     // -- HTTP --------------------------------------------------------------------------------------
