@@ -119,7 +119,7 @@ public sealed class DashScopeClient
         try
         {
             var root = JsonNode.Parse(text)!;
-            var choice = root["choices"]?[0];
+            var choice = FirstChoice(root);
             finish = (string?)choice?["finish_reason"];
             answer = (string?)choice?["message"]?["content"];
             usage = ParseUsage(root["usage"]);
@@ -170,7 +170,7 @@ public sealed class DashScopeClient
                 chunks++;
                 requestId ??= (string?)chunk["id"];
                 if (chunk["usage"] is JsonObject u) usage = ParseUsage(u);
-                var choice = chunk["choices"]?[0];
+                var choice = FirstChoice(chunk); // the closing usage chunk has none
                 finish = (string?)choice?["finish_reason"] ?? finish;
                 if ((string?)choice?["delta"]?["content"] is { Length: > 0 } piece)
                 {
@@ -238,6 +238,9 @@ public sealed class DashScopeClient
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
         return req;
     }
+
+    private static JsonNode? FirstChoice(JsonNode node) =>
+        node["choices"] is JsonArray { Count: > 0 } choices ? choices[0] : null;
 
     private static DashScopeException WithStream(DashScopeException e, DashScopeStreamInfo stream) =>
         new(e.Kind, e.Message, e.Detail) { Stream = stream };
