@@ -20,7 +20,7 @@ internal static class TestKit
     }
 
     /// <summary>A test pattern with a tone, made once per call.</summary>
-    public static string MakeVideo(string dir, double seconds = 3, bool audio = true, string size = "320x240", string extra = "")
+    public static string MakeVideo(string dir, double seconds = 3, bool audio = true, string size = "320x240")
     {
         var path = Path.Combine(dir, "clip.mp4");
         var args = new List<string> { "-hide_banner", "-loglevel", "error", "-y",
@@ -28,7 +28,6 @@ internal static class TestKit
         if (audio) args.AddRange(["-f", "lavfi", "-i", $"sine=frequency=300:duration={seconds}"]);
         args.AddRange(["-c:v", "libx264", "-pix_fmt", "yuv420p"]);
         if (audio) args.AddRange(["-c:a", "aac"]);
-        if (extra.Length > 0) args.AddRange(extra.Split(' '));
         args.Add(path);
         Run("ffmpeg", args);
         return path;
