@@ -1,0 +1,50 @@
+using AutoVoiceover.Core.About;
+using AutoVoiceover.Core.Localization;
+
+namespace AutoVoiceover.Core.Tests;
+
+/// <summary>The interface language is process-wide: these run alone so no other test sees a switch.</summary>
+[CollectionDefinition(nameof(LanguageTests), DisableParallelization = true)]
+public class LanguageCollection;
+
+[Collection(nameof(LanguageTests))]
+public class LanguageTests
+{
+    [Fact]
+    public void Shipped_third_party_catalog_lists_files_that_exist_and_follows_the_language()
+    {
+        var appDir = Path.Combine(TestKit.RepoRoot, "001_AutoVoiceoverApp");
+        var catalog = ThirdPartyCatalog.Parse(File.ReadAllText(Path.Combine(appDir, "licenses", "third-party.json")));
+
+        Assert.Contains(catalog.Entries, e => e.Name == "FFmpeg");
+        Assert.All(catalog.Entries.SelectMany(e => e.Texts), t => Assert.True(File.Exists(Path.Combine(appDir, t.Path))));
+        var ffmpeg = catalog.Entries.First(e => e.Name == "FFmpeg");
+        try
+        {
+            Loc.SetLanguage(AppLanguage.En);
+            Assert.StartsWith("Reads, cuts", ffmpeg.DisplaySummary);
+            Assert.Equal("GNU Lesser General Public License 2.1", ffmpeg.Texts[0].DisplayTitle);
+            Loc.SetLanguage(AppLanguage.ZhHans);
+            Assert.Equal(ffmpeg.Summary, ffmpeg.DisplaySummary);
+        }
+        finally { Loc.SetLanguage(AppLanguage.System); }
+    }
+
+    [Fact]
+    public void Broken_catalogs_are_a_format_error_and_the_notice_falls_back()
+    {
+        Assert.Throws<FormatException>(() => ThirdPartyCatalog.Parse("{ not json"));
+        Assert.Throws<FormatException>(() => ThirdPartyCatalog.Parse("{}"));
+        Assert.Throws<FormatException>(() => ThirdPartyCatalog.Parse("""{"entries":[{"name":"x"}]}"""));
+
+        var entry = ThirdPartyCatalog.Parse("""{"entries":[{"name":"x","license":"MIT","notice":{"zh-Hans":"a.txt","en":"b.txt"}}]}""").Entries[0];
+        try
+        {
+            Loc.SetLanguage(AppLanguage.En);
+            Assert.Equal("b.txt", entry.LocalizedNotice(_ => true));
+            Assert.Equal("a.txt", entry.LocalizedNotice(p => p == "a.txt"));
+            Assert.Null(entry.LocalizedNotice(_ => false));
+        }
+        finally { Loc.SetLanguage(AppLanguage.System); }
+    }
+}
