@@ -170,7 +170,7 @@ public partial class UpdateViewModel : LocalizedObservable
                     DiscardDownload();
                     Available = null;
                 }
-                SetStatus(result.Message, isError: result.Kind is UpdateCheckKind.Error);
+                SetStatus(result.Message, isError: result.Kind is UpdateCheckKind.Failed);
                 break;
         }
     }
@@ -260,7 +260,7 @@ public partial class UpdateViewModel : LocalizedObservable
     {
         if (UpdateService.TakePendingResult() is not var (log, outcome)) return;
 
-        if (outcome == PendingUpdateOutcome.Installed)
+        if (outcome == PendingUpdateOutcome.Succeeded)
         {
             SetStatus(LocText.Lf("已更新到 v{0}。", UpdateService.CurrentVersion!), isError: false);
             return;

@@ -93,7 +93,7 @@ public static class NarrationMixer
         {
             var vf = new List<string>();
             if (video.Scale is { } s) vf.Add(string.Create(inv, $"scale={s.Width}:{s.Height}:flags=lanczos,setsar=1"));
-            if (video.AssPath is { } ass) vf.Add("subtitles='" + FilterPath(ass) + "'");
+            if (video.AssPath is { } ass) vf.Add(SubtitlesFilter(ass));
             vf.Add("format=yuv420p");
             args.AddRange(["-vf", string.Join(",", vf)]);
             args.AddRange(video.Encoder.Args(video.Step));
@@ -103,8 +103,10 @@ public static class NarrationMixer
         return args;
     }
 
-    /// <summary>A path as a filter option value: forward slashes, and the drive colon escaped.</summary>
-    private static string FilterPath(string path) => path.Replace('\\', '/').Replace(":", "\\:").Replace("'", "\\'");
+    /// <summary>The filter that burns <paramref name="assPath"/> in: the path with forward slashes and
+    /// the drive colon escaped, as a filter option value wants it.</summary>
+    public static string SubtitlesFilter(string assPath) =>
+        "subtitles='" + assPath.Replace('\\', '/').Replace(":", "\\:").Replace("'", "\\'") + "'";
 
     /// <summary>Reads ffmpeg's -progress file while it runs and reports the share of the video written.</summary>
     private static async Task WatchProgressAsync(string file, double duration, IProgress<double>? progress, CancellationToken stop)

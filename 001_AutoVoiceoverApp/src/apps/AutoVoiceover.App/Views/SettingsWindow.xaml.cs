@@ -91,7 +91,7 @@ public partial class SettingsWindow : Window
     {
         var result = LicenseService.Local.Activate(LocalCodeBox.Text);
         AppLog.Write("license", $"local activation: {result}");
-        if (result == LicenseTypes.LocalActivation.ActivateResult.Activated)
+        if (result == LicenseTypes.LocalActivation.ActivateResult.Ok)
         {
             LocalCodeBox.Clear();
             RefreshLocalActivation();
@@ -99,7 +99,7 @@ public partial class SettingsWindow : Window
         }
         LocalActivationStatus.Text = result switch
         {
-            LicenseTypes.LocalActivation.ActivateResult.Invalid
+            LicenseTypes.LocalActivation.ActivateResult.Mismatch
                 => Loc.L("本机激活码不对，请检查后再试（4 组 5 位，不区分大小写）。"),
             LicenseTypes.LocalActivation.ActivateResult.Expired
                 => Loc.L("这个激活码已经用过并且过期了，请联系我们获取新的激活码。"),
