@@ -11,6 +11,34 @@ public class LanguageCollection;
 public class LanguageTests
 {
     [Fact]
+    public void Texts_follow_a_language_switch_and_back_and_a_missing_key_stays_itself()
+    {
+        var notice = LocText.Lf("已导出：{0}", "a.mp4");
+        try
+        {
+            Loc.SetLanguage(AppLanguage.En);
+            Assert.Equal("Cancelled.", Loc.L("已取消。"));
+            Assert.Equal("Exported: a.mp4", notice.ToString());
+            Assert.Equal("没有这条翻译", Loc.L("没有这条翻译"));
+            Loc.SetLanguage(AppLanguage.ZhHant);
+            Assert.Equal("已匯出：a.mp4", notice.ToString());
+            Assert.Equal("zh-Hant", Loc.Code);
+            Loc.SetLanguage(AppLanguage.ZhHans);
+            Assert.Equal("已导出：a.mp4", (string?)notice);
+        }
+        finally { Loc.SetLanguage(AppLanguage.ZhHans); }
+    }
+
+    [Fact]
+    public void Following_the_system_picks_by_the_ui_culture()
+    {
+        Assert.Equal("zh-Hant", Loc.SystemCode(new System.Globalization.CultureInfo("zh-TW")));
+        Assert.Equal("zh-Hant", Loc.SystemCode(new System.Globalization.CultureInfo("zh-HK")));
+        Assert.Equal("zh-Hans", Loc.SystemCode(new System.Globalization.CultureInfo("zh-CN")));
+        Assert.Equal("en", Loc.SystemCode(new System.Globalization.CultureInfo("ja-JP")));
+    }
+
+    [Fact]
     public void Shipped_third_party_catalog_lists_files_that_exist_and_follows_the_language()
     {
         var appDir = Path.Combine(TestKit.RepoRoot, "001_AutoVoiceoverApp");
@@ -27,7 +55,7 @@ public class LanguageTests
             Loc.SetLanguage(AppLanguage.ZhHans);
             Assert.Equal(ffmpeg.Summary, ffmpeg.DisplaySummary);
         }
-        finally { Loc.SetLanguage(AppLanguage.System); }
+        finally { Loc.SetLanguage(AppLanguage.ZhHans); }
     }
 
     [Fact]
@@ -45,6 +73,6 @@ public class LanguageTests
             Assert.Equal("a.txt", entry.LocalizedNotice(p => p == "a.txt"));
             Assert.Null(entry.LocalizedNotice(_ => false));
         }
-        finally { Loc.SetLanguage(AppLanguage.System); }
+        finally { Loc.SetLanguage(AppLanguage.ZhHans); }
     }
 }

@@ -1,5 +1,7 @@
 using System.Net;
+using System.Runtime.CompilerServices;
 using AutoVoiceover.Core.Ffmpeg;
+using AutoVoiceover.Core.Localization;
 
 namespace AutoVoiceover.Core.Tests;
 
@@ -7,6 +9,10 @@ namespace AutoVoiceover.Core.Tests;
 internal static class TestKit
 {
     public static string RepoRoot { get; } = FindRoot();
+
+    /// <summary>The tests read the Core's messages in their keys' language, whatever this machine's culture.</summary>
+    [ModuleInitializer]
+    internal static void UseSimplifiedChinese() => Loc.SetLanguage(AppLanguage.ZhHans);
 
     /// <summary>Debian's ffprobe, and ffmpeg through the stand-in that maps libopenh264 to libx264.</summary>
     public static FfmpegPaths Ffmpeg { get; } =

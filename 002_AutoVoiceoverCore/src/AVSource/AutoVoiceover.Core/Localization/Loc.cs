@@ -44,7 +44,24 @@ public static class Loc
         return "en";
     }
 
-    public static string L(string key) => key;
+    private static readonly Lazy<IReadOnlyDictionary<string, string>> English = new(() => Table("en"));
+    private static readonly Lazy<IReadOnlyDictionary<string, string>> Traditional = new(() => Table("zh-Hant"));
+
+    /// <summary>The text for <paramref name="key"/> in the current language; a key a table lacks stays as it is.</summary>
+    public static string L(string key) => (Code switch
+    {
+        "en" => English.Value,
+        "zh-Hant" => Traditional.Value,
+        _ => null,
+    })?.GetValueOrDefault(key) ?? key;
+
+    /// <summary>One translation table (key → text), embedded in the Core.</summary>
+    private static IReadOnlyDictionary<string, string> Table(string code)
+    {
+        using var stream = typeof(Loc).Assembly.GetManifestResourceStream($"AutoVoiceover.Core.Localization.{code}.json")
+                           ?? throw new InvalidOperationException(code + ".json resource missing");
+        return System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(stream) ?? [];
+    }
 
     public static string Lf(string format, params object?[] args) =>
         string.Format(CultureInfo.CurrentCulture, L(format), args);
