@@ -64,7 +64,7 @@ public sealed class DashScopeClient
             },
             new JsonObject { ["type"] = "text", ["text"] = prompt },
         };
-        return await ChatAsync(model, content, json: true, timeout, ct);
+        return await ChatAsync(model, content, timeout, ct);
     }
 
     /// <summary>Timed frames plus a text prompt (same signature as DeepSeekClient's).</summary>
@@ -84,13 +84,14 @@ public sealed class DashScopeClient
                 },
             });
         }
-        return await ChatAsync(model, content, json: true, timeout, ct);
+        return await ChatAsync(model, content, timeout, ct);
     }
 
-    private async Task<Reply> ChatAsync(string model, JsonArray content, bool json, TimeSpan timeout, CancellationToken ct)
+    /// <summary>One non-streamed request that asks for a JSON answer (the scene sheet).</summary>
+    private async Task<Reply> ChatAsync(string model, JsonArray content, TimeSpan timeout, CancellationToken ct)
     {
         var body = Body(model, content);
-        if (json) body["response_format"] = new JsonObject { ["type"] = "json_object" };
+        body["response_format"] = new JsonObject { ["type"] = "json_object" };
         using var req = Request(body);
         using var timeoutCts = new CancellationTokenSource(timeout);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
