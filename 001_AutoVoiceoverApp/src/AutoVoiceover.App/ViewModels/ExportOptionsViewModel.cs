@@ -201,6 +201,8 @@ public sealed partial class ExportOptionsViewModel : LocalizedObservable
         image.EndInit();
         image.Freeze();
         Preview = image;
+        foreach (var file in Directory.EnumerateFiles(previewDir, $"preview-{id}.*"))
+            File.Delete(file); // the image is in memory; each render leaves nothing behind
     }
 
     /// <summary>How big the export comes to: the source rate when the picture is copied, else a few

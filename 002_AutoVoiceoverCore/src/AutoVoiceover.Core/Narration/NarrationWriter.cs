@@ -31,6 +31,16 @@ public sealed class NarrationWriter(DashScopeClient client)
     {
         var windows = NarrationPlanner.Plan(sheet, density);
         var prompt = NarrationStyles.ComposePrompt(style, custom?.Prompt ?? "", openingHook, windows, sheet.DurationSeconds);
+        var script = new NarrationScript
+        {
+            StyleId = style.Id,
+            CustomStyleName = custom?.Name,
+            Density = density,
+            OpeningHook = openingHook,
+            Model = Model,
+            Prompt = prompt,
+        };
+        if (windows.Count == 0) return script; // no scene leaves room to speak: nothing to ask for
 
         var draft = LoadDraft(prompt);
         if (draft is null)
@@ -86,16 +96,7 @@ public sealed class NarrationWriter(DashScopeClient client)
                 Problems = issues.Where(i => i.Id == w.Id).Select(i => i.Message).ToList(),
             };
         }).ToList();
-        return new NarrationScript
-        {
-            StyleId = style.Id,
-            CustomStyleName = custom?.Name,
-            Density = density,
-            OpeningHook = openingHook,
-            Lines = lines,
-            Model = Model,
-            Prompt = prompt,
-        };
+        return script with { Lines = lines };
     }
 
     /// <summary>
