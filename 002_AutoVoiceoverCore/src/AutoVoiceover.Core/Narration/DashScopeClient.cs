@@ -69,7 +69,11 @@ public sealed class DashScopeClient
 
     /// <summary>Timed frames plus a text prompt (same signature as DeepSeekClient's).</summary>
     public async Task<Reply> ChatWithFramesAsync(
-        string model, IReadOnlyList<DeepSeekClient.Frame> frames, string prompt, TimeSpan timeout, CancellationToken ct)
+        string model, IReadOnlyList<DeepSeekClient.Frame> frames, string prompt, TimeSpan timeout, CancellationToken ct) =>
+        await ChatAsync(model, await FramesContentAsync(frames, prompt, ct), timeout, ct);
+
+    /// <summary>OpenAI-format content: the prompt, then each frame's time and image, text first.</summary>
+    internal static async Task<JsonArray> FramesContentAsync(IReadOnlyList<DeepSeekClient.Frame> frames, string prompt, CancellationToken ct)
     {
         var content = new JsonArray { new JsonObject { ["type"] = "text", ["text"] = prompt } };
         foreach (var f in frames)
@@ -84,7 +88,7 @@ public sealed class DashScopeClient
                 },
             });
         }
-        return await ChatAsync(model, content, timeout, ct);
+        return content;
     }
 
     /// <summary>One non-streamed request that asks for a JSON answer (the scene sheet).</summary>
