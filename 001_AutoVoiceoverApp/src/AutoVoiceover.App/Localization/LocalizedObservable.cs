@@ -15,7 +15,12 @@ public abstract class LocalizedObservable : ObservableObject
 
     protected LocalizedObservable()
     {
-        lock (Live) Live.Add(new WeakReference<LocalizedObservable>(this));
+        lock (Live)
+        {
+            // Rows come and go with every script; drop the collected ones now and then.
+            if (Live.Count % 256 == 255) Live.RemoveAll(w => !w.TryGetTarget(out _));
+            Live.Add(new WeakReference<LocalizedObservable>(this));
+        }
     }
 
     /// <summary>Called after every property was announced changed in the new language.</summary>
