@@ -61,15 +61,20 @@ public class VoicingTests
             : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(OneSecond.Value) });
         var voicer = new NarrationVoicer(new AliyunTts(() => "ds-key", handler), TestKit.Ffmpeg);
 
-        var result = await voicer.VoiceAsync(Lines()[..1], AliyunTts.DefaultVoiceId, toneAuto: true, dir, null, CancellationToken.None);
+        var result = await voicer.VoiceAsync(Lines(), AliyunTts.DefaultVoiceId, toneAuto: true, dir, null, CancellationToken.None);
 
-        Assert.Single(result.Lines);
-        var post = handler.Requests.First(r => r.Request.Method == HttpMethod.Post);
+        Assert.Equal([1, 2], result.Lines.Select(l => l.Id));
+        var posts = handler.Requests.Where(r => r.Request.Method == HttpMethod.Post).Select(r => JsonNode.Parse(r.Body)!["input"]!).ToList();
+        Assert.Contains(posts, p => (string)p["text"]! == "[excited]列车进站了，赶紧上车吧");
+        var post = handler.Requests.First(r => r.Request.Method == HttpMethod.Post && r.Body.Contains("instruction"));
         Assert.Equal("用舒缓、平静的语气说", (string)JsonNode.Parse(post.Body)!["input"]!["instruction"]!);
-        var get = handler.Requests.Single(r => r.Request.Method == HttpMethod.Get).Request;
+        var get = handler.Requests.First(r => r.Request.Method == HttpMethod.Get).Request;
         Assert.Equal("https://oss.test/a.mp3?sig=1", get.RequestUri!.ToString());
         Assert.Null(get.Headers.Authorization);
         Assert.Equal(4, AliyunTts.Presets.Count);
+
+        await voicer.VoiceAsync(Lines(), AliyunTts.DefaultVoiceId, toneAuto: true, dir, null, CancellationToken.None);
+        Assert.Equal(4, handler.Requests.Count); // the second run is served from the cache
     }
 
     [Fact]
