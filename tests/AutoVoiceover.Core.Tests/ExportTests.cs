@@ -42,15 +42,16 @@ public class ExportTests
     public async Task Export_burns_subtitles_with_the_picked_encoder_and_scales()
     {
         var dir = TestKit.TempDir();
-        var video = TestKit.MakeVideo(dir, seconds: 2, audio: false, size: "640x360");
+        var video = TestKit.MakeVideo(dir, seconds: 2, size: "640x360");
         var encoder = await SubtitleBurn.PickEncoderAsync(TestKit.Ffmpeg, CancellationToken.None);
         Assert.Same(encoder, await SubtitleBurn.PickEncoderAsync(TestKit.Ffmpeg, CancellationToken.None));
-        var ass = Path.Combine(dir, "subtitles.ass");
+        // Projects live under the user's profile, whose name may hold a quote.
+        var ass = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "O'Brien")).FullName, "subtitles.ass");
         File.WriteAllText(ass, SubtitleAssBuilder.Build([new AssCue(0.2, 1.5, "京都站到了")], 640, 360, new SubtitleStyle(), Font.Value));
         var output = Path.Combine(dir, "out.mp4");
 
         await NarrationMixer.ExportAsync(TestKit.Ffmpeg,
-            new NarrationMixer.Request(video, 2, false, Voiced(dir), output)
+            new NarrationMixer.Request(video, 2, true, Voiced(dir), output)
             {
                 Video = new VideoEncodeSpec(encoder, encoder.Ceiling(ExportQuality.Small)) { AssPath = ass, Scale = (320, 180) },
             },
@@ -59,8 +60,13 @@ public class ExportTests
         var info = await MediaProbe.ProbeAsync(TestKit.Ffmpeg, output);
         Assert.Equal((320, 180), (info.Width, info.Height));
         Assert.Equal("h264", info.PrimaryVideo!.CodecName);
-        Assert.True(info.HasAudio);
         Assert.InRange(info.DurationSeconds, 1.9, 2.2);
+        // The mixed audio runs as long as the re-encoded picture.
+        var probe = await ProcessRunner.RunAsync("ffprobe", ["-v", "error", "-show_entries", "stream=duration", "-of", "csv=p=0", output]);
+        var durations = probe.StdOut.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(d => double.Parse(d, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+        Assert.Equal(2, durations.Count);
+        Assert.InRange(durations[1], durations[0] - 0.1, durations[0] + 0.1);
     }
 
     [Fact]

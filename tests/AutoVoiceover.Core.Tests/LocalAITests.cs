@@ -54,25 +54,29 @@ public class LocalAITests
     }
 
     [Fact]
-    public async Task Recognizer_turns_a_failed_worker_into_a_narration_error()
+    public async Task Recognizer_gives_no_speech_as_empty_and_turns_a_failed_worker_into_a_narration_error()
     {
-        // The models the store names, present as files; the worker itself fails.
+        // The models the store names, present as files; the worker is a script.
         foreach (var path in new[] { LocalModelStore.ModelPath, LocalModelStore.TokensPath, LocalModelStore.VadPath })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, "");
         }
         Assert.Null(LocalModelStore.UnavailableReason());
-        LocalTranscriber.WorkerStartInfo = args =>
+        static void Worker(string script) => LocalTranscriber.WorkerStartInfo = args =>
         {
             var start = new ProcessStartInfo("/bin/sh");
-            foreach (var a in (string[])["-c", "echo '{\"type\":\"error\",\"message\":\"model broken\"}'; exit 3"])
+            foreach (var a in (string[])["-c", script])
                 start.ArgumentList.Add(a);
             return start;
         };
         var video = TestKit.MakeVideo(TestKit.TempDir(), seconds: 1);
         var fractions = new List<double>();
 
+        Worker("echo '{\"type\":\"done\",\"language\":\"zh\"}'");
+        Assert.Empty(await new LocalSpeechRecognizer(TestKit.Ffmpeg).RecognizeAsync(video, new Progress<double>(), CancellationToken.None));
+
+        Worker("echo '{\"type\":\"error\",\"message\":\"model broken\"}'; exit 3");
         var ex = await Assert.ThrowsAsync<NarrationException>(() =>
             new LocalSpeechRecognizer(TestKit.Ffmpeg).RecognizeAsync(video, new Progress<double>(fractions.Add), CancellationToken.None));
 

@@ -20,6 +20,9 @@ public sealed class LocalTranscriber
     private static readonly SemaphoreSlim Gate = new(1, 1);
     private readonly FfmpegPaths ffmpeg;
 
+    /// <summary>The <see cref="TranscribeOutcome.Failed.ErrorCode"/> of a run that heard no speech.</summary>
+    public const string NoSpeech = "noSpeech";
+
     /// <summary>
     /// How the recognition worker is started for a given job. Null when no worker is configured.
     /// </summary>
@@ -101,7 +104,7 @@ public sealed class LocalTranscriber
                         $"lang {done.Language}, runtime {done.Runtime}, total {sw.Elapsed.TotalSeconds:0.0}s");
 
             if (segments.Count == 0)
-                return new TranscribeOutcome.Failed(Loc.L("没有识别到有效语音，请确认视频里有清晰的人声"), null);
+                return new TranscribeOutcome.Failed(Loc.L("没有识别到有效语音，请确认视频里有清晰的人声"), NoSpeech);
 
             return new TranscribeOutcome.Succeeded(segments, "sensevoice", done.Language);
         }

@@ -83,19 +83,20 @@ public static class NarrationMixer
             mix += $"[n{i}]";
         }
         filters.Add($"{mix}amix=inputs={request.Lines.Count + 1}:duration=first:normalize=0[aout]");
-        args.AddRange(["-filter_complex", string.Join(";", filters), "-map", "0:v:0", "-map", "[aout]"]);
 
         if (request.Video is not { } video)
         {
-            args.AddRange(["-c:v", "copy"]);
+            args.AddRange(["-filter_complex", string.Join(";", filters), "-map", "0:v:0", "-map", "[aout]", "-c:v", "copy"]);
         }
         else
         {
+            // The picture chain shares the audio's graph: a separate -vf cut the mixed audio short.
             var vf = new List<string>();
             if (video.Scale is { } s) vf.Add(string.Create(inv, $"scale={s.Width}:{s.Height}:flags=lanczos,setsar=1"));
             if (video.AssPath is { } ass) vf.Add(SubtitlesFilter(ass));
             vf.Add("format=yuv420p");
-            args.AddRange(["-vf", string.Join(",", vf)]);
+            filters.Add("[0:v:0]" + string.Join(",", vf) + "[vout]");
+            args.AddRange(["-filter_complex", string.Join(";", filters), "-map", "[vout]", "-map", "[aout]"]);
             args.AddRange(video.Encoder.Args(video.Step));
         }
         args.AddRange(["-c:a", "aac", "-b:a", ExportVideoPlan.AudioBitRate.ToString(inv),
@@ -104,9 +105,10 @@ public static class NarrationMixer
     }
 
     /// <summary>The filter that burns <paramref name="assPath"/> in: the path with forward slashes and
-    /// the drive colon escaped, as a filter option value wants it.</summary>
+    /// the drive colon escaped, as a filter option value wants it. A quote closes the graph's quoting,
+    /// stands escaped for the option parser and reopens, since the graph takes a quoted \' literally.</summary>
     public static string SubtitlesFilter(string assPath) =>
-        "subtitles='" + assPath.Replace('\\', '/').Replace(":", "\\:").Replace("'", "\\'") + "'";
+        "subtitles='" + assPath.Replace('\\', '/').Replace(":", "\\:").Replace("'", @"\'\''") + "'";
 
     /// <summary>Reads ffmpeg's -progress file while it runs and reports the share of the video written.</summary>
     private static async Task WatchProgressAsync(string file, double duration, IProgress<double>? progress, CancellationToken stop)
