@@ -9,7 +9,7 @@ namespace AutoVoiceover.Core.Narration;
 public sealed record NarrationSettings
 {
     public NarrationDensity Density { get; init; } = NarrationDensity.Lower;
-    public string StyleId { get; init; } = NarrationStyles.DefaultStyleId;
+    public string StyleId { get; init; } = "travel-companion";
     public string? CustomStyleName { get; init; }
     public bool OpeningHook { get; init; } = true;
     public string VisionProvider { get; init; } = AutoVoiceover.Core.Ai.LlmClient.DefaultProvider;

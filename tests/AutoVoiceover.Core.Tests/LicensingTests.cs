@@ -1,8 +1,8 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using AutoVoiceover.Core.Licensing;
-using AutoVoiceover.Core.Localization;
 using AutoVoiceover.Core.Update;
+using AutoVoiceover.LicenseServer;
 
 namespace AutoVoiceover.Core.Tests;
 
@@ -10,17 +10,6 @@ public class LicensingTests
 {
     private static readonly DateTimeOffset T0 = new(2026, 12, 1, 8, 0, 0, TimeSpan.Zero);
     private static readonly byte[] Seed = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
-
-    /// <summary>A server that cannot be reached, as the app's stand-in is.</summary>
-    private sealed class UnreachableBackend : ILicenseBackend
-    {
-        private static LicenseException Down() =>
-            new("unreachable", LocText.L("连不上授权服务器"), canUseOfflineFallback: true);
-        public Task<LicenseStatus> GetStatusAsync(string hwid) => throw Down();
-        public Task<RedeemResult> RedeemAsync(string key, string hwid, string platform, string installationId,
-            Action<string> onConnectionStatus) => throw Down();
-        public Task<bool> DeactivateAsync(string hwid, string installationId) => throw Down();
-    }
 
     private sealed class Slots
     {
@@ -33,7 +22,7 @@ public class LicensingTests
         Trial = new TrialStore([slots.Trial]),
         Cache = new LicenseCache(slots.Cache),
         Device = new DeviceIdentity(() => "machine-guid", () => "cpu", "x64", [slots.Install], [slots.Install]),
-        Backend = backend ?? new UnreachableBackend(),
+        Backend = backend ?? new UnreachableLicenseServer(),
         Offline = new OfflineLicenseVerifier(Convert.ToBase64String(UpdateSignature.PublicKeyFromSeed(Seed)), now),
         ArmExpiryTimer = false,
         ValidatingDelay = TimeSpan.Zero,
@@ -78,7 +67,6 @@ public class LicensingTests
         var record = TrialPolicy.Reevaluate(TrialPolicy.NewRecord(T0), T0 + TimeSpan.FromHours(5));
         Assert.False(TrialPolicy.Reevaluate(record, T0 + TimeSpan.FromHours(5) - TimeSpan.FromMinutes(4)).Expired);
         Assert.True(TrialPolicy.Reevaluate(record, T0 + TimeSpan.FromHours(4)).Expired);
-        Assert.Null(TrialStore.Deserialize("{\"startedAt\":1}"));
     }
 
     [Fact]

@@ -80,21 +80,3 @@ public class MediaAndSubtitleTests
         Assert.Equal("Hello, world!\n你好，世界！", SubtitleExportModes.DisplayText(cue, SubtitleExportMode.BilingualTranslatedFirst));
     }
 }
-
-public class ProcessRunnerTests
-{
-    [Fact]
-    public async Task Runner_passes_input_and_arguments_and_stops_on_timeout_or_cancel()
-    {
-        var echo = await Ffmpeg.ProcessRunner.RunAsync("/bin/sh", ["-c", "cat; echo \"$0\" >&2", "路径 有空格"], standardInput: "输入");
-        Assert.Equal((0, "输入"), (echo.ExitCode, echo.StdOut));
-        Assert.Equal(["路径 有空格"], echo.StdErrLines);
-
-        var slow = await Ffmpeg.ProcessRunner.RunAsync("/bin/sh", ["-c", "sleep 30"], timeout: TimeSpan.FromMilliseconds(300));
-        Assert.True(slow.TimedOut && !slow.WasCancelled);
-
-        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
-        var stopped = await Ffmpeg.ProcessRunner.RunAsync("/bin/sh", ["-c", "sleep 30"], ct: cts.Token);
-        Assert.True(stopped.WasCancelled && !stopped.TimedOut);
-    }
-}

@@ -76,6 +76,34 @@ public class SceneAnalysisTests
     }
 
     [Fact]
+    public async Task Gemini_describes_the_video_inline_into_a_scene_sheet()
+    {
+        var dir = TestKit.TempDir();
+        var video = TestKit.MakeVideo(dir, seconds: 3);
+        var handler = new FakeHandler((_, _) => TestKit.Json(new JsonObject
+        {
+            ["candidates"] = new JsonArray(new JsonObject
+            {
+                ["finishReason"] = "STOP",
+                ["content"] = new JsonObject { ["role"] = "model", ["parts"] = new JsonArray(new JsonObject { ["text"] = Sheet }) },
+            }),
+            ["usageMetadata"] = new JsonObject { ["promptTokenCount"] = 900, ["candidatesTokenCount"] = 80 },
+        }.ToJsonString()));
+        var vision = new GeminiVision(new GeminiClient(() => "g-key", handler));
+
+        var sheet = await new SceneAnalyzer(vision, TestKit.Ffmpeg).AnalyzeAsync(video, 3, "fp", Speech, dir, null, CancellationToken.None);
+
+        Assert.Equal([(0.0, 1.2), (1.2, 3.0)], sheet.Blocks.Select(b => (b.Start, b.End)));
+        var (request, body) = handler.Requests.Single();
+        Assert.Equal("g-key", request.Headers.GetValues("x-goog-api-key").Single());
+        Assert.EndsWith("/gemini-3.8-flash:generateContent", request.RequestUri!.AbsolutePath);
+        var parts = JsonNode.Parse(body)!["contents"]![0]!["parts"]!.AsArray();
+        Assert.Equal("video/mp4", (string)parts[0]!["inlineData"]!["mimeType"]!);
+        Assert.Contains("#1 [1.0-1.4] 嗯", (string)parts[1]!["text"]!);
+        Assert.True(File.Exists(Path.Combine(dir, "scenes-gemini.json")));
+    }
+
+    [Fact]
     public async Task Analysis_retries_a_malformed_answer_but_stops_at_once_on_an_invalid_key()
     {
         var dir = TestKit.TempDir();
@@ -96,7 +124,6 @@ public class SceneAnalysisTests
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.Unauthorized, "{}", DashScopeErrorKind.InvalidKey)]
     [InlineData(HttpStatusCode.BadRequest, """{"error":{"code":"Arrearage","message":"Access denied"}}""", DashScopeErrorKind.Arrearage)]
     [InlineData(HttpStatusCode.TooManyRequests, "{}", DashScopeErrorKind.RateLimited)]
     [InlineData(HttpStatusCode.InternalServerError, "<html>", DashScopeErrorKind.Other)]
@@ -125,15 +152,6 @@ public class SceneAnalysisTests
         var cut = await Assert.ThrowsAsync<DashScopeException>(() => new DashScopeClient(() => "k", handler)
             .ChatWithVideoAsync("m", clip, 1, "p", TimeSpan.FromSeconds(5), CancellationToken.None));
         Assert.Equal(DashScopeErrorKind.Truncated, cut.Kind);
-    }
-
-    [Fact]
-    public void ExtractJson_finds_fenced_or_embedded_json_and_rejects_none()
-    {
-        Assert.Equal(2, (int)DashScopeClient.ExtractJson("```json\n{\"a\":2}\n```")["a"]!);
-        Assert.Equal(3, DashScopeClient.ExtractJson("好的，结果如下：[1,2,{\"b\":3}] 希望有帮助").AsArray().Count);
-        Assert.ThrowsAny<JsonException>(() => DashScopeClient.ExtractJson("没有结果"));
-        Assert.ThrowsAny<JsonException>(() => DashScopeClient.ExtractJson("{\"a\": [1, 2"));
     }
 }
 

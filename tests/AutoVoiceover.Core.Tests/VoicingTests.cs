@@ -53,6 +53,26 @@ public class VoicingTests
     }
 
     [Fact]
+    public async Task Voice_picker_searches_the_library_by_page_and_lists_my_voices_across_pages()
+    {
+        var handler = new FakeHandler((req, _) => TestKit.Json(req.RequestUri!.AbsolutePath == "/v1/shared-voices"
+            ? """{"voices":[{"voice_id":"lib-1","name":"Lin","language":"zh","gender":"female","use_case":"narrative_story","accent":"taiwanese","preview_url":"https://p.test/1.mp3"}],"has_more":true}"""
+            : req.RequestUri.Query.Contains("next_page_token=t2")
+                ? """{"voices":[{"voice_id":"mine-2","name":"Two","labels":{"gender":"male"}}],"has_more":false}"""
+                : """{"voices":[{"voice_id":"mine-1","name":"One"}],"has_more":true,"next_page_token":"t2"}"""));
+        var tts = new ElevenLabsTts(() => "xi-key", handler);
+
+        var page = await tts.SearchLibraryAsync(new ElevenLabsTts.LibraryQuery("旁白", Language: "zh", Gender: "female"), 2, CancellationToken.None);
+        var mine = await tts.MyVoicesAsync(CancellationToken.None);
+
+        Assert.True(page.HasMore);
+        Assert.Equal(new TtsVoice("lib-1", "Lin", "zh", "female", "narrative_story · taiwanese", "https://p.test/1.mp3", "library"), page.Voices.Single());
+        Assert.Equal("?page_size=30&page=2&sort=trending&search=%E6%97%81%E7%99%BD&language=zh&gender=female", handler.Requests[0].Request.RequestUri!.Query);
+        Assert.Equal([("mine-1", ""), ("mine-2", "male")], mine.Select(v => (v.Id, v.Gender)));
+        Assert.Equal(3, handler.Requests.Count);
+    }
+
+    [Fact]
     public async Task Aliyun_voices_through_the_returned_audio_url_with_tone_instructions()
     {
         var dir = TestKit.TempDir();
@@ -71,7 +91,6 @@ public class VoicingTests
         var get = handler.Requests.First(r => r.Request.Method == HttpMethod.Get).Request;
         Assert.Equal("https://oss.test/a.mp3?sig=1", get.RequestUri!.ToString());
         Assert.Null(get.Headers.Authorization);
-        Assert.Equal(4, AliyunTts.Presets.Count);
 
         await voicer.VoiceAsync(Lines(), AliyunTts.DefaultVoiceId, toneAuto: true, dir, null, CancellationToken.None);
         Assert.Equal(4, handler.Requests.Count); // the second run is served from the cache

@@ -140,4 +140,43 @@ public class WriterTests
         var cancelled = await Assert.ThrowsAsync<DashScopeStreamCanceledException>(() => slow.ChatStreamAsync("m", "p", TimeSpan.FromSeconds(5), cts.Token));
         Assert.False(cancelled.Stream.ReceivedOutput);
     }
+
+    [Fact]
+    public void Edited_lines_are_saved_with_the_project_and_its_srt_leaves_out_an_emptied_line()
+    {
+        var video = Path.Combine(TestKit.TempDir(), "clip.mp4");
+        File.WriteAllBytes(video, [1, 2, 3]);
+        var project = NarrationProject.Open(TestKit.TempDir(), video);
+        var script = new NarrationScript
+        {
+            StyleId = NarrationStyles.DefaultStyleId,
+            Lines =
+            [
+                new() { Id = 1, Start = 0.5, End = 2.25, Text = "终于到了京都站" },
+                new() { Id = 2, Start = 4, End = 6, Text = "画面里的清水寺" },
+                new() { Id = 3, Start = 3661.2, End = 3661.4, Text = "来一杯抹茶" },
+            ],
+        };
+        project.SaveScript(script);
+
+        // The user empties line 2 and rewrites line 3; the grid saves the whole script again.
+        project.SaveScript(script with { Lines = [script.Lines[0], script.Lines[1] with { Text = "" }, script.Lines[2] with { Text = "歇歇脚" }] });
+
+        var loaded = NarrationProject.Open(Path.GetDirectoryName(project.WorkDir)!, video).LoadScript()!;
+        Assert.Equal([(1, "终于到了京都站"), (2, ""), (3, "歇歇脚")], loaded.Lines.Select(l => (l.Id, l.Text)));
+        Assert.Equal("1\r\n00:00:00,500 --> 00:00:02,250\r\n终于到了京都站\r\n\r\n" +
+                     "2\r\n01:01:01,200 --> 01:01:01,700\r\n歇歇脚\r\n\r\n", File.ReadAllText(project.SrtPath));
+    }
+
+    [Fact]
+    public void Custom_styles_are_saved_replaced_by_name_and_deleted()
+    {
+        var store = new CustomStyleStore(Path.Combine(TestKit.TempDir(), "styles", "custom.json"));
+        store.Save(new CustomStyle("美食", "多讲味道", "travel-companion"));
+        store.Save(new CustomStyle("夜景", "慢一点", "travel-companion"));
+        store.Save(new CustomStyle("美食", "多讲口感", "travel-companion"));
+        store.Delete("夜景");
+
+        Assert.Equal([new CustomStyle("美食", "多讲口感", "travel-companion")], store.Load());
+    }
 }

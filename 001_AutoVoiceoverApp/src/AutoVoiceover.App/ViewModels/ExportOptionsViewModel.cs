@@ -122,8 +122,6 @@ public sealed partial class ExportOptionsViewModel : LocalizedObservable
 
     public string MissingText => missing > 0 ? Loc.Lf("还有 {0} 句没有配音，导出时会先配好。", missing) : "";
 
-    public bool HasMissing => missing > 0;
-
     /// <summary>Set by the window: closes it as confirmed.</summary>
     public Action? Close { get; set; }
 

@@ -57,7 +57,7 @@ public sealed partial class NarrationViewModel : LocalizedObservable
         ttsProvider = TtsProviderChoices[0];
         voices = PresetVoices("elevenlabs");
         selectedVoice = voices[0];
-        ReloadStyles(NarrationStyles.DefaultStyleId, customName: null);
+        ReloadStyles("travel-companion", customName: null);
         player.MediaEnded += (_, _) => StopPlaying();
     }
 

@@ -67,30 +67,6 @@ public sealed class DashScopeClient
         return await ChatAsync(model, content, timeout, ct);
     }
 
-    /// <summary>Timed frames plus a text prompt (same signature as DeepSeekClient's).</summary>
-    public async Task<Reply> ChatWithFramesAsync(
-        string model, IReadOnlyList<DeepSeekClient.Frame> frames, string prompt, TimeSpan timeout, CancellationToken ct) =>
-        await ChatAsync(model, await FramesContentAsync(frames, prompt, ct), timeout, ct);
-
-    /// <summary>OpenAI-format content: the prompt, then each frame's time and image, text first.</summary>
-    internal static async Task<JsonArray> FramesContentAsync(IReadOnlyList<DeepSeekClient.Frame> frames, string prompt, CancellationToken ct)
-    {
-        var content = new JsonArray { new JsonObject { ["type"] = "text", ["text"] = prompt } };
-        foreach (var f in frames)
-        {
-            content.Add(new JsonObject { ["type"] = "text", ["text"] = FormattableString.Invariant($"时间 {f.Seconds:0.0} 秒：") });
-            content.Add(new JsonObject
-            {
-                ["type"] = "image_url",
-                ["image_url"] = new JsonObject
-                {
-                    ["url"] = "data:image/jpeg;base64," + Convert.ToBase64String(await File.ReadAllBytesAsync(f.JpegPath, ct)),
-                },
-            });
-        }
-        return content;
-    }
-
     /// <summary>One non-streamed request that asks for a JSON answer (the scene sheet).</summary>
     private async Task<Reply> ChatAsync(string model, JsonArray content, TimeSpan timeout, CancellationToken ct)
     {

@@ -34,7 +34,26 @@ public sealed class DeepSeekClient
                 Localization.Loc.L("还没有填写 DeepSeek API Key，请到「设置 → API Key」填写。"), "");
 
         // OpenAI 格式：text+image 交错，text 在前
-        var content = await DashScopeClient.FramesContentAsync(frames, prompt, ct);
+        var content = new JsonArray
+        {
+            new JsonObject { ["type"] = "text", ["text"] = prompt },
+        };
+        foreach (var f in frames)
+        {
+            content.Add(new JsonObject
+            {
+                ["type"] = "text",
+                ["text"] = FormattableString.Invariant($"时间 {f.Seconds:0.0} 秒："),
+            });
+            content.Add(new JsonObject
+            {
+                ["type"] = "image_url",
+                ["image_url"] = new JsonObject
+                {
+                    ["url"] = "data:image/jpeg;base64," + Convert.ToBase64String(await File.ReadAllBytesAsync(f.JpegPath, ct)),
+                },
+            });
+        }
         var body = new JsonObject
         {
             ["model"] = model,

@@ -6,11 +6,11 @@ using AutoVoiceover.Core.Localization;
 
 namespace AutoVoiceover.Core.Licensing;
 
+public enum LocalActivationState { NotActivated, Active, Expired }
+
 /// <summary>
 /// Status of the local activation. ExpiresAt is null only for NotActivated.
 /// </summary>
-public enum LocalActivationState { NotActivated, Active, Expired }
-
 public sealed record LocalActivationStatus(LocalActivationState State, DateTimeOffset? ExpiresAt);
 
 /// <summary>
