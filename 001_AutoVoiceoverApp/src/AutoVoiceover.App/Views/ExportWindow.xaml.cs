@@ -9,6 +9,7 @@ public partial class ExportWindow : Window
     public ExportWindow(ExportOptionsViewModel vm)
     {
         InitializeComponent();
+        ThemeService.Attach(this);
         DataContext = vm;
         vm.Close = () => DialogResult = true;
         Loaded += async (_, _) => await vm.RenderPreviewAsync();

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using AutoVoiceover.App.Services;
 using AutoVoiceover.App.ViewModels;
 using AutoVoiceover.Core.Narration.Tts;
 
@@ -12,6 +13,7 @@ public partial class VoicePickerWindow : Window
     public VoicePickerWindow(VoicePickerViewModel vm)
     {
         InitializeComponent();
+        ThemeService.Attach(this);
         DataContext = this.vm = vm;
         vm.Close = () => { DialogResult = true; };
         Loaded += async (_, _) => await vm.ReloadAsync();
