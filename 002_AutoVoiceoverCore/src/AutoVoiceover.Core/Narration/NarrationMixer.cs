@@ -84,9 +84,10 @@ public static class NarrationMixer
         }
         filters.Add($"{mix}amix=inputs={request.Lines.Count + 1}:duration=first:normalize=0[aout]");
 
+        var picture = "0:v:0";
         if (request.Video is not { } video)
         {
-            args.AddRange(["-filter_complex", string.Join(";", filters), "-map", "0:v:0", "-map", "[aout]", "-c:v", "copy"]);
+            args.AddRange(["-c:v", "copy"]);
         }
         else
         {
@@ -96,9 +97,10 @@ public static class NarrationMixer
             if (video.AssPath is { } ass) vf.Add(SubtitlesFilter(ass));
             vf.Add("format=yuv420p");
             filters.Add("[0:v:0]" + string.Join(",", vf) + "[vout]");
-            args.AddRange(["-filter_complex", string.Join(";", filters), "-map", "[vout]", "-map", "[aout]"]);
+            picture = "[vout]";
             args.AddRange(video.Encoder.Args(video.Step));
         }
+        args.AddRange(["-filter_complex", string.Join(";", filters), "-map", picture, "-map", "[aout]"]);
         args.AddRange(["-c:a", "aac", "-b:a", ExportVideoPlan.AudioBitRate.ToString(inv),
             "-movflags", "+faststart", "-f", "mp4", output]);
         return args;
