@@ -107,12 +107,15 @@ public sealed class CustomStyleStore
 {
     private readonly string path;
 
+    private string? unreadable;              // why the last Load failed; writing then would erase the saved styles
+
     public CustomStyleStore(string filePath) => path = filePath;
 
     public IReadOnlyList<CustomStyle> Load()
     {
         try
         {
+            unreadable = null;
             return File.Exists(path)
                 ? JsonSerializer.Deserialize<List<CustomStyle>>(File.ReadAllText(path), NarrationJson.Options) ?? []
                 : [];
@@ -120,6 +123,7 @@ public sealed class CustomStyleStore
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             Diagnostics.Diag.Warn("styles", "custom styles unreadable: " + ex.Message);
+            unreadable = ex.Message;
             return [];                       // never destroy the file; keep it for inspection
         }
     }
@@ -134,6 +138,8 @@ public sealed class CustomStyleStore
 
     private void WriteAll(List<CustomStyle> list)
     {
+        if (unreadable is not null)
+            throw new NarrationException(Localization.Loc.L("「我的文风」文件读取失败，为免覆盖已保存的文风，这次没有保存。"), unreadable);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string tmp = path + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(list, NarrationJson.Options));

@@ -55,6 +55,11 @@ public class SceneAnalysisTests
         Assert.Single(handler.Requests);
         Assert.Equal(sheet.Blocks.Select(b => (b.Start, b.Scene)), analyzer.LoadCache(dir, "fp")!.Blocks.Select(b => (b.Start, b.Scene)));
         Assert.Null(analyzer.LoadCache(dir, "other-video"));
+
+        // Another model does not reuse the first model's chunk answers.
+        var other = new SceneAnalyzer(new DashScopeClient(() => "sk-test", handler), TestKit.Ffmpeg) { Model = "qwen-other" };
+        await other.AnalyzeAsync(video, 3, "fp", Speech, dir, null, CancellationToken.None);
+        Assert.Equal("qwen-other", (string)JsonNode.Parse(handler.Requests[^1].Body)!["model"]!);
     }
 
     [Fact]
@@ -100,6 +105,10 @@ public class SceneAnalysisTests
         Assert.Equal("video/mp4", (string)parts[0]!["inlineData"]!["mimeType"]!);
         Assert.Contains("#1 [1.0-1.4] 嗯", (string)parts[1]!["text"]!);
         Assert.True(File.Exists(Path.Combine(dir, "scenes-gemini.json")));
+
+        var missing = await Assert.ThrowsAsync<DashScopeException>(() => new GeminiClient(() => null, handler)
+            .ChatWithVideoAsync("m", video, 1, "p", TimeSpan.FromSeconds(5), CancellationToken.None));
+        Assert.Equal(DashScopeErrorKind.MissingKey, missing.Kind);
     }
 
     [Fact]

@@ -178,5 +178,14 @@ public class WriterTests
         store.Delete("夜景");
 
         Assert.Equal([new CustomStyle("美食", "多讲口感", "travel-companion")], store.Load());
+
+        // A file that can't be read is left as it is, not overwritten by the next save or delete.
+        var path = Path.Combine(TestKit.TempDir(), "custom.json");
+        File.WriteAllText(path, "[{\"name\":\"美食\"");
+        var broken = new CustomStyleStore(path);
+        Assert.Empty(broken.Load());
+        Assert.Throws<NarrationException>(() => broken.Save(new CustomStyle("夜景", "慢一点", "travel-companion")));
+        Assert.Throws<NarrationException>(() => broken.Delete("美食"));
+        Assert.Equal("[{\"name\":\"美食\"", File.ReadAllText(path));
     }
 }

@@ -169,14 +169,14 @@ public sealed partial class SceneAnalyzer
         return new ChunkJob(index, total, start, end, prompt, overlap.Select(x => x.i).ToHashSet(), key);
     }
 
-    /// <summary>The chunk's verdicts, or null when there is no current cache (missing, corrupt, or a stale key).</summary>
-    private static ChunkResult? LoadChunk(string path, string key)
+    /// <summary>The chunk's verdicts, or null when there is no current cache (missing, corrupt, a stale key, or another model's).</summary>
+    private ChunkResult? LoadChunk(string path, string key)
     {
         try
         {
             if (!File.Exists(path)) return null;
             var c = JsonSerializer.Deserialize<ChunkCache>(File.ReadAllText(path), NarrationJson.Options);
-            return c is not null && c.Key == key ? new ChunkResult(c.Blocks, c.KeepSpeech, c.HadVerdict) : null;
+            return c is not null && c.Key == key && c.Model == Model ? new ChunkResult(c.Blocks, c.KeepSpeech, c.HadVerdict) : null;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {

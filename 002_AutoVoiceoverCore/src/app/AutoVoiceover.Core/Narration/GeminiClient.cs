@@ -33,7 +33,7 @@ public sealed class GeminiClient
     public async Task<DashScopeClient.Reply> ChatWithVideoAsync(
         string model, string videoPath, double fps, string prompt, TimeSpan timeout, CancellationToken ct)
     {
-        var key = apiKey()!.Trim();
+        var key = (apiKey() ?? "").Trim();
         if (key.Length == 0)
             throw new DashScopeException(DashScopeErrorKind.MissingKey,
                 Loc.L("还没有填写 Gemini API Key，请到「设置 → API Key」填写。"));
