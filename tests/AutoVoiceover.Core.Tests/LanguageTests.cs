@@ -41,7 +41,7 @@ public class LanguageTests
     [Fact]
     public void Shipped_third_party_catalog_lists_files_that_exist_and_follows_the_language()
     {
-        var appDir = Path.Combine(TestKit.RepoRoot, "001_AutoVoiceoverApp");
+        var appDir = Path.Combine(TestKit.RepoRoot, "src", "AutoVoiceover.App");
         var catalog = ThirdPartyCatalog.Parse(File.ReadAllText(Path.Combine(appDir, "licenses", "third-party.json")));
 
         Assert.Contains(catalog.Entries, e => e.Name == "FFmpeg");
