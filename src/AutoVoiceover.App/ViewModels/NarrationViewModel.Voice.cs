@@ -1,5 +1,0 @@
-namespace AutoVoiceover.App.ViewModels;
-
-public sealed partial class NarrationViewModel
-{
-}
