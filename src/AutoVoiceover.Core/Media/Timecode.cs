@@ -37,11 +37,11 @@ public static class Timecode
         // accumulates rounding and can produce 1000ms or 60s on a carry.
         var total = (long)Math.Round(seconds * 1000, MidpointRounding.AwayFromZero);
         var ms = total % 1000;
-        var s = total / 1000;
-        var m = s % 60;
-        var h = s / 60 % 60;
-        var d = s / 3600;
-        var tail = $"{h:00}:{m:00}.{ms:000}";
-        return d > 0 ? $"{d}:{tail}" : tail;
+        var wholeSeconds = total / 1000;
+        var secs = wholeSeconds % 60;
+        var minutes = wholeSeconds / 60 % 60;
+        var hours = wholeSeconds / 3600;
+        var tail = $"{minutes:00}:{secs:00}.{ms:000}";
+        return hours > 0 ? $"{hours}:{tail}" : tail;
     }
 }

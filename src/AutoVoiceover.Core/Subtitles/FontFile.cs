@@ -128,7 +128,7 @@ public sealed class FontFile
         var hhea = Table(data, tables, "hhea");
         int hheaAscent = BinaryPrimitives.ReadInt16BigEndian(hhea[4..]);
         int hheaDescent = BinaryPrimitives.ReadInt16BigEndian(hhea[6..]);
-        ushort longHormetrics = BinaryPrimitives.ReadUInt16BigEndian(hhea[34..]);
+        ushort numberOfHMetrics = BinaryPrimitives.ReadUInt16BigEndian(hhea[34..]);
 
         int ascent = hheaAscent, descent = -hheaDescent;
         if (tables.TryGetValue("OS/2", out var os2) && os2.Length >= 78)
@@ -147,8 +147,8 @@ public sealed class FontFile
             throw new InvalidDataException(Loc.L("字体没有可用的高度度量"));
 
         var hmtx = Table(data, tables, "hmtx");
-        var advances = new ushort[Math.Max(1, (int)longHormetrics)];
-        for (int i = 0; i < longHormetrics && 4 * i + 2 <= hmtx.Length; i++)
+        var advances = new ushort[Math.Max(1, (int)numberOfHMetrics)];
+        for (int i = 0; i < numberOfHMetrics && 4 * i + 2 <= hmtx.Length; i++)
             advances[i] = BinaryPrimitives.ReadUInt16BigEndian(hmtx[(4 * i)..]);
 
         var map = ReadCmap(Table(data, tables, "cmap"));
