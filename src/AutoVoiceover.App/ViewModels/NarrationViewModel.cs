@@ -498,7 +498,7 @@ public sealed partial class NarrationViewModel : LocalizedObservable
         var round = 1;
         while (round <= 2)
         {
-            var tooLong = result.UpdatedLines.Where(l => l.Problems.Contains("这句太长，建议删字")).ToList();
+            var tooLong = result.UpdatedLines.Where(l => l.Problems.Contains(NarrationVoicer.TooLongProblem)).ToList();
             if (tooLong.Count == 0 || DashScopeKey().Length == 0 || SelectedStyle is null) break;
 
             Status = Loc.Lf("有 {0} 句放不进时间，正在自动改短…", tooLong.Count);
@@ -652,7 +652,7 @@ public sealed partial class NarrationViewModel : LocalizedObservable
             Status = video?.AssPath is not null ? Loc.L("正在合成成片（烧录字幕）…")
                 : video is not null ? Loc.L("正在合成成片（重新压缩画面）…") : Loc.L("正在混音导出…");
             Progress = 0;
-            AppLog.Write("narration", $"export: subtitles={(subtitleEnabled ? style.ToString() : "off")} video={(video is null ? "copy" : $"{video.Encoder.FfmpegName} {style.Quality} step={video.Step} lowered={chosen?.Lowered} {target.Item1}x{target.Item2}")} → {output}");
+            AppLog.Write("narration", $"export: subtitles={(subtitleEnabled ? style.ToString() : "off")} video={(video is null ? "copy" : $"{video.Encoder.FfmpegName} {style.Quality} step={video.Step} lowered={chosen?.Lowered} {target.Width}x{target.Height}")} → {output}");
             var request = new NarrationMixer.Request(VideoPath!, this.video!.DurationSeconds, this.video.HasAudio,
                 voicing!.Lines, output) { Video = video };
             await NarrationMixer.ExportAsync(ffmpeg, request, project.WorkDir,

@@ -156,7 +156,7 @@ public sealed class LocalTranscriber
     {
         var job = new TranscribeJob
         {
-            Engine = "sensevoice",
+            Engine = SenseVoiceEngine.Name,
             ModelPath = LocalModelStore.ModelPath,
             TokensPath = LocalModelStore.TokensPath,
             VadPath = LocalModelStore.VadPath,
@@ -168,7 +168,7 @@ public sealed class LocalTranscriber
 
         progress?.Invoke(new TranscribeProgress("loadingModel"));
 
-        var start = WorkerStartInfo!(["--localai-worker", jobFile]);
+        var start = WorkerStartInfo!([LocalTranscribeWorker.Argument, jobFile]);
         start.UseShellExecute = false;
         start.CreateNoWindow = true;
         start.RedirectStandardOutput = true;

@@ -25,7 +25,7 @@ public static class NarrationPlanner
     public const double MinSpeechToAvoid = 0.6;
 
     /// <summary>How long we budget for the spoken line inside a window.</summary>
-    public static double EstimatedSpeech(double windowSeconds) => Math.Min(windowSeconds * 0.6, TypicalLineSeconds);
+    public static double EstimatedSpeech(double windowSeconds) => Math.Min(windowSeconds * FillRatio, TypicalLineSeconds);
 
     /// <summary>How much of the video the user asked us to write narration for.</summary>
     public static double TargetRatio(NarrationDensity d) => d switch
@@ -93,7 +93,7 @@ public static class NarrationPlanner
             double end = baseEnd;
             if (n + 1 < chosen.Count) end = Math.Min(end, solo[chosen[n + 1]]!.Value.start - GapBeforeNext);
             if (end - start < MinWindowSeconds) continue;
-            int max = Math.Max(6, (int)Math.Floor((end - start) * 3.6));
+            int max = Math.Max(6, (int)Math.Floor((end - start) * NarrationSpeech.CharsPerSecond));
             windows.Add(new NarrationWindow(windows.Count + 1, idx, Math.Round(start, 2), Math.Round(end, 2), max, blocks[idx]));
         }
         return windows;
