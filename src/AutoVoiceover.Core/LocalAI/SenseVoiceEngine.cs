@@ -2,9 +2,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SherpaOnnx;
-using Dir = System.IO.Directory;
-using File = System.IO.File;
-using Path = System.IO.Path;
 
 namespace AutoVoiceover.Core.LocalAI;
 

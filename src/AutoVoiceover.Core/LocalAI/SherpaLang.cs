@@ -21,8 +21,7 @@ internal static class SherpaLang
         try
         {
             using var doc = JsonDocument.Parse(Marshal.PtrToStringUTF8(ptr) ?? "{}");
-            string lang;
-            lang = doc.RootElement.TryGetProperty("lang", out var el) ? el.GetString() ?? "" : "";
+            var lang = doc.RootElement.TryGetProperty("lang", out var el) ? el.GetString() ?? "" : "";
             return BareLang(lang.Trim());
         }
         catch (JsonException) { return ""; }

@@ -30,7 +30,7 @@ public sealed class DeepSeekVision(DeepSeekClient client, FfmpegPaths ffmpeg) : 
         {
             var frames = await ExtractFramesAsync(clipPath, seconds, framesPerSecond, dir, ct);
             var result = await client.ChatWithFramesAsync(
-                model, frames, DeepSeekVision.FramesHeader + prompt, timeout, ct);
+                model, frames, FramesHeader + prompt, timeout, ct);
             return result.Content;
         }
         finally

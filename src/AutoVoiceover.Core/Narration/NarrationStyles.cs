@@ -26,7 +26,7 @@ public sealed record NarrationStyle
     public IReadOnlyDictionary<string, string> ToneMap { get; init; } = new Dictionary<string, string>();
 
     public NarrationTone MapTone(NarrationTone t)
-        => ToneMap.TryGetValue(NarrationTones.Id(t), out var v) ? NarrationTones.Parse(v)! : t;
+        => ToneMap.TryGetValue(NarrationTones.Id(t), out var v) ? NarrationTones.Parse(v) : t;
 
     public IReadOnlyDictionary<string, StyleText> I18n { get; init; } = new Dictionary<string, StyleText>();
     private StyleText? Current => I18n.TryGetValue(Loc.Code, out var t) ? t : null;

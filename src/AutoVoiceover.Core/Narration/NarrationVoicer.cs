@@ -186,8 +186,7 @@ public sealed class NarrationVoicer(ITtsProvider tts, FfmpegPaths ffmpeg)
             if (failure is not null)
             {
                 var cached = results.Count(r => File.Exists(r.Audio));
-                const string src = "voicer";
-                Diag.Warn(src, $"stopped: {cached}/{spoken.Count} lines cached");
+                Diag.Warn("voicer", $"stopped: {cached}/{spoken.Count} lines cached");
                 throw new NarrationPartialException(cached, spoken.Count, failure);
             }
 
@@ -217,17 +216,14 @@ public sealed class NarrationVoicer(ITtsProvider tts, FfmpegPaths ffmpeg)
                 updated.Add(line with { End = Math.Round(v.SpeechEnd, 2), Problems = problems });
             }
 
-            {
-                const string src = "voicer";
-                Diag.Info(src, $"tts={tts.Id} voice={voiceId} toneAuto={toneAuto} " +
-                               $"lines={voiced.Count} spedUp={voiced.Count(v => v.Tempo > 1.0)} " +
-                               $"tooLong={updated.Count(l => l.Problems.Contains(TooLongProblem))}");
-            }
+            Diag.Info("voicer", $"tts={tts.Id} voice={voiceId} toneAuto={toneAuto} " +
+                                $"lines={voiced.Count} spedUp={voiced.Count(v => v.Tempo > 1.0)} " +
+                                $"tooLong={updated.Count(l => l.Problems.Contains(TooLongProblem))}");
             return new VoicingResult(tts.Id, voiceId, toneAuto, voiced, updated);
         }
         finally
         {
-            gate?.Dispose();
+            gate.Dispose();
         }
     }
 }
