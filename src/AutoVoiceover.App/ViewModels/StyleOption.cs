@@ -4,7 +4,7 @@ using AutoVoiceover.Core.Narration;
 namespace AutoVoiceover.App.ViewModels;
 
 /// <summary>
-/// 下拉框里的一行「风格」——一编排风格（<c>Custom == null</c>）或一份我的文风（<c>Custom != null</c>）。
+/// 下拉框里的一行「风格」——一种预设文风（<c>Custom == null</c>）或一份我的文风（<c>Custom != null</c>）。
 /// </summary>
 public sealed record StyleOption(NarrationStyle Preset, CustomStyle? Custom)
 {

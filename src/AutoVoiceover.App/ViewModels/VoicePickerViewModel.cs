@@ -9,7 +9,7 @@ using System.Windows.Media;
 namespace AutoVoiceover.App.ViewModels;
 
 /// <summary>
-/// 挑一个声音（指派音色 / 翻译音色）。
+/// 挑一个声音（ElevenLabs / 阿里云百炼）。
 /// </summary>
 public sealed partial class VoicePickerViewModel : LocalizedObservable
 {
@@ -46,7 +46,7 @@ public sealed partial class VoicePickerViewModel : LocalizedObservable
     /// <summary>选好之后调它。</summary>
     public Action? Close { get; set; }
 
-    /// <summary>翻译音色领域：官方声音库 + 自己克隆</summary>
+    /// <summary>ElevenLabs：官方声音库 + 自己的音色</summary>
     public VoicePickerViewModel(ElevenLabsTts tts) : this(true)
     {
         this.tts = tts;
@@ -58,7 +58,7 @@ public sealed partial class VoicePickerViewModel : LocalizedObservable
         accent = accents[0];
     }
 
-    /// <summary>字幕音色领域：自己的音色库</summary>
+    /// <summary>阿里云百炼：官方音色</summary>
     public VoicePickerViewModel(AliyunTts aliyun, string previewDir) : this(false)
     {
         this.aliyun = aliyun;

@@ -6,7 +6,7 @@ namespace AutoVoiceover.Core.About;
 /// <summary>
 /// Central HTTP identity for the shell -- one User-Agent for every client the app creates.
 ///
-/// The version comes from the AppInfo seam (<see cref="AppVersionText"/>), which reads the
+/// The version comes from <see cref="AppVersionText"/>, which reads the
 /// assembly's AssemblyInformationalVersion. A missing or empty informational version falls
 /// back to the shared placeholder rather than inventing one.
 ///

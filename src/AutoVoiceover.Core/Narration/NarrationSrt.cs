@@ -4,7 +4,7 @@ using System.Text;
 
 namespace AutoVoiceover.Core.Narration;
 
-/// <summary>词幕（经典 SRT）。和音轨段的语义不一样：空句不写段号——
+/// <summary>字幕（经典 SRT）。和音轨段的语义不一样：空句不写段号——
 /// 留白表示那段屏幕是空的，写进去会让制作者填一句多余的话。</summary>
 public static class NarrationSrt
 {

@@ -40,10 +40,10 @@ public sealed partial class SceneAnalyzer
 
     public static string CachePath(string workDir) => Path.Combine(workDir, "scenes.json");
 
-    /// <summary>Per-fixture cache file — a validation run must not clobber the working provider's cache.</summary>
+    /// <summary>Per-provider cache file — a validation run must not clobber the working provider's cache.</summary>
     private string SheetPath(string workDir) => vision.Id == "qwen" ? CachePath(workDir) : Path.Combine(workDir, "scenes-" + vision.Id + ".json");
 
-    /// <summary>Chunk caches are per-fixture too (other fixtures' returned labels key differently).</summary>
+    /// <summary>Chunk caches are per-provider too (other providers' returned labels key differently).</summary>
     private string ChunkDir(string workDir) => vision.Id == "qwen" ? ChunkCacheDir(workDir) : ChunkCacheDir(workDir) + "-" + vision.Id;
 
     public SceneSheet? LoadCache(string workDir, string fingerprint)
@@ -153,7 +153,7 @@ public sealed partial class SceneAnalyzer
     }
 
     /// <summary>The chunk's speech plus its content-addressed cache key. The key covers
-    /// the vision fixture, the exact video bytes (<paramref name="fingerprint"/>), the frame rate,
+    /// the vision provider, the exact video bytes (<paramref name="fingerprint"/>), the frame rate,
     /// the chunk boundaries and the prompt text — anything else that stays unchanged is safe to reuse.</summary>
     private static ChunkJob PrepareChunk(string visionId, int index, int total, double start, double end,
         string fingerprint, IReadOnlyList<SpeechSegment> speech)
@@ -313,10 +313,10 @@ public sealed partial class SceneAnalyzer
 
     /// <summary>One chunk's canonical analysis inputs: where it sits, the exact prompt, the speech it
     /// covers, and the content-addressed key that says whether a cached answer is still about
-    /// <i>this</i> video (fixture + file bytes + fps + boundaries + prompt).</summary>
+    /// <i>this</i> video (provider + file bytes + fps + boundaries + prompt).</summary>
     private sealed record ChunkJob(int Index, int Total, double Start, double End, string Prompt, HashSet<int> SpeechIds, string Key);
 
     /// <summary>One chunk's cache file: durable completion plus the exact verdict parsed from
-    /// the fixture response.</summary>
+    /// the provider's response.</summary>
     internal sealed record ChunkCache(string Key, string Model, List<SceneBlock> Blocks, List<int> KeepSpeech, bool HadVerdict);
 }

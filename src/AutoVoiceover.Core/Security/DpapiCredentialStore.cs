@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace AutoVoiceover.Core.Security;
 
 /// <summary>
-/// 把敏感值（API key 等）DPAPI 加密后存在一个小 JSON 文件里（技术设计 §13 / ADR-006）——
+/// 把敏感值（API key 等）DPAPI 加密后存在一个小 JSON 文件里——
 /// 替代把 key 明文写进 config.json。DPAPI 绑定当前 Windows 用户；“记住 key”时才落盘，
 /// 不记就只活在那次的内存里。返回字符串，或“没有”（空串）。
 /// </summary>
