@@ -30,8 +30,8 @@ public sealed record VoicingResult(
 
 /// <summary>
 /// Synthesises a script into one clip per line, keyed by the provider's cache key. Provider-agnostic:
-/// it talks to <see cref="ITtsProvider"/>, so the same orchestration works for the cloud voice and
-/// for sherpa without either knowing about the other.
+/// it talks to <see cref="ITtsProvider"/>, so the same orchestration works for ElevenLabs and
+/// for Aliyun without either knowing about the other.
 /// </summary>
 public sealed class NarrationVoicer(ITtsProvider tts, FfmpegPaths ffmpeg)
 {
@@ -48,8 +48,8 @@ public sealed class NarrationVoicer(ITtsProvider tts, FfmpegPaths ffmpeg)
     public const string TooLongProblem = "这句太长，建议删字";
 
     /// <summary>
-    /// Drops the leading and trailing silence from a synthesised clip. Azure's own voice does not
-    /// need it, but uncached sherpa clips came back with an enormous run of silence at the start —
+    /// Drops the leading and trailing silence from a synthesised clip. Some clips came back with an
+    /// enormous run of silence at the start —
     /// the player showed nothing for more than a second before a word, so the same line kept being
     /// judged unreadable no matter how much it was rewritten.
     /// </summary>

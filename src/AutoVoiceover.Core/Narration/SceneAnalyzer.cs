@@ -33,7 +33,7 @@ public sealed partial class SceneAnalyzer
         Model = vision.DefaultModel;
     }
 
-    /// <summary>Back-compat convenience (tests, callers not yet on the seam): Qwen-VL over DashScope.</summary>
+    /// <summary>Qwen-VL over DashScope, for callers that hold only a client.</summary>
     public SceneAnalyzer(DashScopeClient client, FfmpegPaths ffmpeg) : this(new QwenVision(client), ffmpeg) { }
 
     public string Model { get; init; }

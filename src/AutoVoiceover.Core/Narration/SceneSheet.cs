@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace AutoVoiceover.Core.Narration;
 
-/// <summary>A contiguous span of the audio where the scene is stable: one location,
+/// <summary>A contiguous span of the video where the scene is stable: one location,
 /// one cast, one kind of event.</summary>
 public sealed record SceneBlock
 {
@@ -13,12 +13,11 @@ public sealed record SceneBlock
     /// <summary>What is on screen, where, and what is happening.</summary>
     public string Scene { get; init; } = "";
 
-    /// <summary>Text readable on screen: titles, dates, names, captions, slide
-    /// headings.</summary>
+    /// <summary>Text readable on screen: signs, station names, prices, captions,
+    /// tickets.</summary>
     public IReadOnlyList<string> VisibleText { get; init; } = [];
 
-    /// <summary>Proper nouns needed to name the scene: games, series, studios,
-    /// people, chart and date references.</summary>
+    /// <summary>Proper nouns needed to name the scene: places, shops, things.</summary>
     public IReadOnlyList<string> Entities { get; init; } = [];
 
     /// <summary>How much of the video's story depends on this block.</summary>
@@ -27,7 +26,7 @@ public sealed record SceneBlock
     /// <summary>Short labels for the events in the block.</summary>
     public IReadOnlyList<string> Tags { get; init; } = [];
 
-    /// <summary>Environment: street, car, stadium, office, home, panorama.</summary>
+    /// <summary>What the picture cannot say itself: what the place is, its customs.</summary>
     public string Background { get; init; } = "";
 
     /// <summary>The tone the picture calls for.</summary>
