@@ -24,7 +24,7 @@ public sealed class DeepSeekClient
 
     public string Endpoint { get; init; }
 
-    /// <summary>帧图 + 纯文本 prompt → 回复（和 DashScopeClient.ChatWithFramesAsync 同签名）。</summary>
+    /// <summary>帧图 + 纯文本 prompt → 回复。</summary>
     public async Task<DashScopeClient.Reply> ChatWithFramesAsync(
         string model, IReadOnlyList<Frame> frames, string prompt, TimeSpan timeout, CancellationToken ct)
     {
