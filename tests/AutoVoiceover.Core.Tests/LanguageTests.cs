@@ -1,5 +1,6 @@
 using AutoVoiceover.Core.About;
 using AutoVoiceover.Core.Localization;
+using AutoVoiceover.Core.Security;
 
 namespace AutoVoiceover.Core.Tests;
 
@@ -74,5 +75,22 @@ public class LanguageTests
             Assert.Null(entry.LocalizedNotice(_ => false));
         }
         finally { Loc.SetLanguage(AppLanguage.ZhHans); }
+    }
+
+    [Fact]
+    public void Saving_a_key_leaves_a_credentials_file_it_cannot_read_untouched()
+    {
+        var path = Path.Combine(TestKit.TempDir(), "credentials.json");
+        const string stored = """{"version":1,"secrets":{"dashscope":"AAAA","elevenlabs":"BBBB"}}""";
+        File.WriteAllText(path, stored);
+        var store = new DpapiCredentialStore(path);
+
+        using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.False(store.Save("gemini", ""));
+
+        Assert.Equal(stored, File.ReadAllText(path));
+        Assert.StartsWith("save: ", store.LastError);
+        Assert.True(store.Save("gemini", ""));
+        Assert.Contains("elevenlabs", File.ReadAllText(path));
     }
 }

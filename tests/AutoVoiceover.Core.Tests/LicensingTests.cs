@@ -62,6 +62,20 @@ public class LicensingTests
     }
 
     [Fact]
+    public void A_slot_read_that_succeeds_clears_the_earlier_failure()
+    {
+        var path = Path.Combine(TestKit.TempDir(), "trial.dat");
+        var slot = new DpapiFileSlot(path, "entropy");
+        File.WriteAllText(path, "not protected here");
+        Assert.Null(slot.Read());
+        Assert.NotNull(slot.LastError);
+
+        File.Delete(path);
+        Assert.Null(slot.Read());
+        Assert.Null(slot.LastError);
+    }
+
+    [Fact]
     public void Winding_the_clock_back_past_the_tolerance_ends_the_trial()
     {
         var record = TrialPolicy.Reevaluate(TrialPolicy.NewRecord(T0), T0 + TimeSpan.FromHours(5));

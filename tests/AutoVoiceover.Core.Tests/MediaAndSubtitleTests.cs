@@ -68,7 +68,24 @@ public class MediaAndSubtitleTests
         // Latin words stay whole; a word wider than the box is split.
         Assert.Equal(["hello", "world"], SubtitleLineBreaker.Wrap("hello world", 60, Measure));
         Assert.Equal(["abcd", "ef"], SubtitleLineBreaker.Wrap("abcdef", 40, Measure));
+        Assert.Equal(["ab", "abcd", "ef"], SubtitleLineBreaker.Wrap("ab abcdef", 40, Measure));
         Assert.Equal(["甲", "乙"], SubtitleLineBreaker.WrapAll("甲\n乙", 100, Measure));
+    }
+
+    [Fact]
+    public void Subtitle_files_written_at_once_to_one_path_each_get_their_own_name()
+    {
+        var requested = Path.Combine(TestKit.TempDir(), "a.srt");
+        var texts = Enumerable.Range(0, 8).Select(i => new string((char)('a' + i), 1 << 20)).ToArray();
+        using var start = new Barrier(texts.Length);
+        var written = Task.WhenAll(texts.Select(text => Task.Factory.StartNew(() =>
+        {
+            start.SignalAndWait();
+            return SubtitleFileWriter.Write(requested, text);
+        }, TaskCreationOptions.LongRunning))).GetAwaiter().GetResult();
+
+        Assert.Equal(texts.Length, written.Distinct().Count());
+        Assert.Equal(texts, written.Select(File.ReadAllText));
     }
 
     [Fact]

@@ -66,6 +66,7 @@ public sealed class DpapiFileSlot : IProtectedSlot
     {
         try
         {
+            LastError = null;
             if (!File.Exists(path)) return null;
             return Encoding.UTF8.GetString(Dpapi.Unprotect(File.ReadAllBytes(path), entropy));
         }
@@ -120,6 +121,7 @@ public sealed class DpapiRegistrySlot : IProtectedSlot
     {
         try
         {
+            LastError = null;
             using var key = Registry.CurrentUser.OpenSubKey(subKey);
             if (key?.GetValue(valueName) is not byte[] cipher) return null;
             return Encoding.UTF8.GetString(Dpapi.Unprotect(cipher, entropy));

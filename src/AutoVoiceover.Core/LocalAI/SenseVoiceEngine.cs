@@ -165,10 +165,12 @@ public static class SenseVoiceEngine
             var startAbs = vadEpochFileStart + segment.Start;
 
             // Reset bookkeeping before recognizing; the segment's samples are already a
-            // managed copy.
+            // managed copy. Only the raw audio up to the segment's end goes: what the VAD took
+            // in after it (the closing silence, maybe new speech) stays buffered.
             vad.Pop();
-            rawBuffer.Clear();
-            rawBufferFileStart = startAbs + chunk.Length;
+            var consumed = Math.Clamp(startAbs + chunk.Length - rawBufferFileStart, 0, rawBuffer.Count);
+            rawBuffer.RemoveRange(0, consumed);
+            rawBufferFileStart += consumed;
 
             var (text, emitLang) = DecodeChunk(chunk, recognizer);
             EmitSegment(text, emitLang, startAbs, startAbs + chunk.Length, ref lastEmittedEndAbs, langCounts, send);
@@ -222,8 +224,9 @@ public static class SenseVoiceEngine
         vad.Reset();
         vadEpochFileStart = cutAbs;
         var windowCount = postCut.Length / VadWindowSize;
-        for (var k = 0; k + VadWindowSize <= (windowCount * VadWindowSize); k += VadWindowSize)
-            vad.AcceptWaveform(postCut[k..(k + VadWindowSize)]);
+        // The last partial window goes in too, so the VAD's timeline keeps pace with the file.
+        for (var k = 0; k < postCut.Length; k += VadWindowSize)
+            vad.AcceptWaveform(postCut[k..Math.Min(k + VadWindowSize, postCut.Length)]);
         rawBuffer = [.. postCut[..(windowCount * VadWindowSize)]];
         rawBufferFileStart = cutAbs;
         rawBuffer.AddRange(postCut[(windowCount * VadWindowSize)..]);

@@ -45,7 +45,8 @@ public sealed class DpapiCredentialStore
     {
         try
         {
-            var root = ReadRoot() ?? new JsonObject();
+            // 文件在、此刻却读不了（被占用）就不存：只含这一条的新根会冲掉其余所有密钥。
+            var root = ReadRoot(keepUnreadable: true) ?? new JsonObject();
             root["version"] = CurrentVersion;
             if (root["secrets"] is not JsonObject secrets) root["secrets"] = secrets = new JsonObject();
             if (string.IsNullOrEmpty(value)) secrets.Remove(name);
@@ -69,7 +70,7 @@ public sealed class DpapiCredentialStore
     public static string Mask(string secret) =>
         secret.Length > 8 ? secret[..4] + "…" + secret[^4..] : new string('•', secret.Length);
 
-    private JsonObject? ReadRoot()
+    private JsonObject? ReadRoot(bool keepUnreadable = false)
     {
         try
         {
@@ -77,7 +78,7 @@ public sealed class DpapiCredentialStore
                 ? JsonNode.Parse(File.ReadAllText(_filePath)) as JsonObject
                 : null;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is JsonException || (!keepUnreadable && ex is IOException or UnauthorizedAccessException))
         {
             LastError = $"read: {ex.Message}";
             return null;                                       // 坏文件当成没有，等下次存覆盖

@@ -118,15 +118,23 @@ public static class SubtitleFileWriter
         var ext = Path.GetExtension(requestedPath).TrimStart('.');
 
         // Checking File.Exists on the final name alone let two concurrent exports both
-        // claim it and interleave their writes into one file.
-        var finalPath = OutputNaming.UniquePath(dir, baseName, ext,
-            p => File.Exists(p) || File.Exists(p + TempSuffix));
+        // claim it and interleave their writes into one file. The temp is claimed with
+        // CreateNew before the final name is checked, so of two exports probing at once only
+        // one gets a name, and none takes a name a sibling has just moved its file onto.
+        Directory.CreateDirectory(dir);
+        var finalPath = OutputNaming.UniquePath(dir, baseName, ext, p =>
+        {
+            try { using (File.Open(p + TempSuffix, FileMode.CreateNew)) { } }
+            catch (IOException) when (File.Exists(p + TempSuffix) || File.Exists(p)) { return true; }
+            if (!File.Exists(p)) return false;
+            File.Delete(p + TempSuffix);
+            return true;
+        });
 
         var tempPath = finalPath + TempSuffix;
 
         try
         {
-            Directory.CreateDirectory(dir);
             File.WriteAllBytes(tempPath, bytes);
             File.Move(tempPath, finalPath);
             return finalPath;

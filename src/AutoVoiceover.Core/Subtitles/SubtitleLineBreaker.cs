@@ -140,7 +140,17 @@ public static class SubtitleLineBreaker
                 line.Add(m);
             }
 
-            line.Add(tok);
+            if (line.Count == 0 && !tok.IsCjk && measure(tok.Text) > maxWidth)
+            {
+                // On its fresh line the word is still wider than the box: hard-split it too.
+                var pieces = HardSplit(tok.Text, maxWidth, measure).ToList();
+                lines.AddRange(pieces.SkipLast(1));
+                line.Add(new Token(pieces[^1]));
+            }
+            else
+            {
+                line.Add(tok);
+            }
         }
 
         Flush();
