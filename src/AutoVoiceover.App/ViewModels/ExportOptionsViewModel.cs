@@ -174,33 +174,39 @@ public sealed partial class ExportOptionsViewModel : LocalizedObservable
         var vf = new List<string>();
         var target = ExportVideoPlan.TargetSize(playResX, playResY, style.Resolution);
         if (target != (playResX, playResY)) vf.Add(string.Create(CultureInfo.InvariantCulture, $"scale={target.Width}:{target.Height}"));
-        if (style.Enabled && line is not null && Font is { } face)
+        try
         {
-            var ass = Path.Combine(previewDir, $"preview-{id}.ass");
-            await File.WriteAllTextAsync(ass, SubtitleAssBuilder.Build([new AssCue(0, 3600, line.Text)], playResX, playResY, style, face), cts.Token);
-            vf.Add("setpts=PTS-STARTPTS," + NarrationMixer.SubtitlesFilter(ass));
+            if (style.Enabled && line is not null && Font is { } face)
+            {
+                var ass = Path.Combine(previewDir, $"preview-{id}.ass");
+                await File.WriteAllTextAsync(ass, SubtitleAssBuilder.Build([new AssCue(0, 3600, line.Text)], playResX, playResY, style, face), cts.Token);
+                vf.Add("setpts=PTS-STARTPTS," + NarrationMixer.SubtitlesFilter(ass));
+            }
+            string[] args =
+            [
+                "-hide_banner", "-v", "error", "-y", "-ss", at.ToString("0.###", CultureInfo.InvariantCulture), "-i", video.Path,
+                "-frames:v", "1", .. vf.Count > 0 ? (string[])["-vf", string.Join(",", vf)] : [], png,
+            ];
+            var r = await ProcessRunner.RunAsync(ffmpeg.FfmpegExe, args, ct: cts.Token, timeout: TimeSpan.FromSeconds(30));
+            if (cts.IsCancellationRequested) return;
+            if (r.ExitCode != 0 || !File.Exists(png))
+            {
+                AppLog.Warn("export", "preview failed: " + string.Join(" | ", r.StdErrLines.TakeLast(3)));
+                return;
+            }
+            var image = new BitmapImage();
+            image.BeginInit();
+            image.CacheOption = BitmapCacheOption.OnLoad; // read now, so the file is not held open
+            image.UriSource = new Uri(png);
+            image.EndInit();
+            image.Freeze();
+            Preview = image;
         }
-        string[] args =
-        [
-            "-hide_banner", "-v", "error", "-y", "-ss", at.ToString("0.###", CultureInfo.InvariantCulture), "-i", video.Path,
-            "-frames:v", "1", .. vf.Count > 0 ? (string[])["-vf", string.Join(",", vf)] : [], png,
-        ];
-        var r = await ProcessRunner.RunAsync(ffmpeg.FfmpegExe, args, ct: cts.Token, timeout: TimeSpan.FromSeconds(30));
-        if (cts.IsCancellationRequested) return;
-        if (r.ExitCode != 0 || !File.Exists(png))
+        finally
         {
-            AppLog.Warn("export", "preview failed: " + string.Join(" | ", r.StdErrLines.TakeLast(3)));
-            return;
+            foreach (var file in Directory.EnumerateFiles(previewDir, $"preview-{id}.*"))
+                File.Delete(file); // the image is in memory; each render, shown or not, leaves nothing behind
         }
-        var image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad; // read now, so the file is not held open
-        image.UriSource = new Uri(png);
-        image.EndInit();
-        image.Freeze();
-        Preview = image;
-        foreach (var file in Directory.EnumerateFiles(previewDir, $"preview-{id}.*"))
-            File.Delete(file); // the image is in memory; each render leaves nothing behind
     }
 
     /// <summary>How big the export comes to: the source rate when the picture is copied, else a few
@@ -215,6 +221,7 @@ public sealed partial class ExportOptionsViewModel : LocalizedObservable
         {
             SizeEstimate = Loc.Lf("预计大小：约 {0}（画面直接复制）",
                 ExportVideoPlan.FormatBytes(ExportVideoPlan.EstimateBytes(video.DurationSeconds, ExportVideoPlan.SourceVideoBitRate(video))));
+            IsEstimating = false; // an estimate this one cancelled left it on
             return;
         }
         IsEstimating = true;

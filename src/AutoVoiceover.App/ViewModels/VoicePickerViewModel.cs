@@ -194,6 +194,7 @@ public sealed partial class VoicePickerViewModel : LocalizedObservable
         catch (TtsException e)
         {
             Message = e.Message;
+            if (page > 0) page--; // 没加载上的那页，下次“加载更多”再要一次
         }
         finally
         {
